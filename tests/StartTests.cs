@@ -1,0 +1,20 @@
+using System.IO;
+using Xunit;
+
+namespace BRARENEX.Service.AutoUpdate.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void ServiceStartsAndChecksForAPendingUpdate()
+        {
+            using (var run = new ServiceRun("primary", null, ServiceRun.UnreachableUrl()))
+            {
+                Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 20), "AutoUpdate was not cleared");
+                Assert.True(File.Exists(run.InstallPath + "HC_x64.msi"), "the download was not tried");
+                run.Signal("TERM");
+                Assert.True(run.Process.WaitForExit(10000), "SIGTERM did not stop the service");
+            }
+        }
+    }
+}
