@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace BRARENEX.Service.AutoUpdate.Tests
@@ -12,6 +13,9 @@ namespace BRARENEX.Service.AutoUpdate.Tests
             {
                 Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 20), "AutoUpdate was not cleared");
                 Assert.True(File.Exists(run.InstallPath + "HC_x64.msi"), "the download was not tried");
+                Thread.Sleep(3000);
+                var log = new FileInfo(run.InstallPath + "Logs/UpdateInstaller.txt");
+                Assert.True(log.Exists && log.Length > 0, "the errors were not logged");
                 run.Signal("TERM");
                 Assert.True(run.Process.WaitForExit(10000), "SIGTERM did not stop the service");
             }

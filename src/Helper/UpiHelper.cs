@@ -79,10 +79,7 @@ namespace BRARENEX.Service.AutoUpdate.Helper
 				{
 					File.Delete(logPath);
 				}
-				else
-				{
-					File.AppendAllText(logPath, szError);
-				}
+				File.AppendAllText(logPath, szError);
 			}
 			catch
 			{
