@@ -321,6 +321,7 @@ namespace BRARENEX.Service.AutoUpdate
             this.eventLog1 = new System.Diagnostics.EventLog();
             ((System.ComponentModel.ISupportInitialize)(this.eventLog1)).BeginInit();
             this.ServiceName = "HCAutoUpdateService";
+            this.CanPauseAndContinue = true;
             ((System.ComponentModel.ISupportInitialize)(this.eventLog1)).EndInit();
         }
 

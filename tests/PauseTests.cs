@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace BRARENEX.Service.AutoUpdate.Tests
+{
+    public class PauseTests
+    {
+        [Fact]
+        public void PausedServiceChecksOnlyAfterContinue()
+        {
+            using (var run = new ServiceRun("primary", null, null))
+            {
+                // mono-service handles SIGUSR1 once its SigCgt mask has bit 0x200.
+                Assert.True(ServiceRun.WaitFor(() => (Convert.ToUInt64(File.ReadLines("/proc/" + run.Process.Id + "/status").First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x200) != 0, 20));
+                run.Signal("USR1");
+                run.WriteValues(ServiceRun.UnreachableUrl());
+                Thread.Sleep(8000);
+                Assert.NotNull(run.Value("AutoUpdate"));
+                run.Signal("USR2");
+                Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 15), "AutoUpdate was not cleared after continue");
+                run.Signal("TERM");
+                Assert.True(run.Process.WaitForExit(10000));
+            }
+        }
+    }
+}
