@@ -40,6 +40,7 @@ namespace BRARENEX.Service.AutoUpdate.Helper
 				{
 					val = value.ToString();
 				}
+				subKey.Dispose();
 			}
 
 			return val;
