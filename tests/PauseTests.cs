@@ -11,12 +11,12 @@ namespace BRARENEX.Service.AutoUpdate.Tests
         [Fact]
         public void PausedServiceChecksOnlyAfterContinue()
         {
-            using (var run = new ServiceRun("primary", null, null))
+            using (var run = new ServiceRun("primary", null))
             {
                 // mono-service handles SIGUSR1 once its SigCgt mask has bit 0x200.
                 Assert.True(ServiceRun.WaitFor(() => (Convert.ToUInt64(File.ReadLines("/proc/" + run.Process.Id + "/status").First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x200) != 0, 20));
                 run.Signal("USR1");
-                run.WriteValues(ServiceRun.UnreachableUrl());
+                run.WriteValues(ServiceRun.FreeAddress() + "HC_x64.msi");
                 Thread.Sleep(8000);
                 Assert.NotNull(run.Value("AutoUpdate"));
                 run.Signal("USR2");

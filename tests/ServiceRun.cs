@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -20,12 +21,11 @@ namespace BRARENEX.Service.AutoUpdate.Tests
         public static readonly string TestFolder = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string InstallPath;
         public readonly Process Process;
-        private readonly string installType, buildNo, valuesXml;
+        private readonly string installType, valuesXml;
 
-        public ServiceRun(string installType, string buildNo, string url)
+        public ServiceRun(string installType, string url)
         {
             this.installType = installType;
-            this.buildNo = buildNo;
             string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             InstallPath = Path.Combine(root, "install") + "/";
             Directory.CreateDirectory(InstallPath + "Logs");
@@ -33,19 +33,28 @@ namespace BRARENEX.Service.AutoUpdate.Tests
             valuesXml = Path.Combine(registry, "LocalMachine", "software", "hosting controller", "values.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(valuesXml));
             WriteValues(url);
+            foreach (string store in new[] { "Trust/ca.cer", "CA/ca.crl" })
+            {
+                string target = Path.Combine(root, "home/.config/.mono/certs", store);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(Path.Combine(TestFolder, "data", Path.GetFileName(store)), target);
+            }
 
             var start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(root, "lock") + " " + Path.Combine(TestFolder, "BRARENEX.Service.AutoUpdate.exe"));
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
+            // The msiexec stand-in lands in the test folder.
+            start.EnvironmentVariables["PATH"] = TestFolder + ":" + Environment.GetEnvironmentVariable("PATH");
             Process = Process.Start(start);
         }
 
-        /// <summary>Writes the seeded values, with AutoUpdate pointing at url unless url is null.</summary>
+        /// <summary>Writes the seeded values, BuildNo 1, and AutoUpdate pointing at url unless url is null.</summary>
         public void WriteValues(string url)
         {
             var values = new XElement("values",
-                NewValue("InstallPath", InstallPath), NewValue("InstallType", installType), NewValue("BuildNo", buildNo),
+                NewValue("InstallPath", InstallPath), NewValue("InstallType", installType), NewValue("BuildNo", "1"),
                 NewValue("AutoUpdate", url == null ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes("[{\"Key\":\"Url\",\"Value\":\"" + url + "\"}]"))));
             values.Save(valuesXml);
         }
@@ -98,14 +107,33 @@ namespace BRARENEX.Service.AutoUpdate.Tests
             }
         }
 
-        /// <summary>A loopback address on which nothing listens.</summary>
-        public static string UnreachableUrl()
+        /// <summary>A loopback address on which nothing listens yet.</summary>
+        public static string FreeAddress()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return "http://127.0.0.1:" + port + "/HC_x64.msi";
+            return "http://127.0.0.1:" + port + "/";
+        }
+
+        /// <summary>Serves the test data file on a free loopback port until disposed.</summary>
+        public static IDisposable Serve(string dataFile, out string url)
+        {
+            var listener = new HttpListener();
+            string address = FreeAddress();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            string file = Path.Combine(TestFolder, "data", dataFile);
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    listener.GetContext().Response.Close(File.ReadAllBytes(file), false);
+                }
+            });
+            url = address + dataFile;
+            return listener;
         }
     }
 }

@@ -9,7 +9,7 @@ namespace BRARENEX.Service.AutoUpdate.Tests
         [Fact]
         public void ServiceStartsAndChecksForAPendingUpdate()
         {
-            using (var run = new ServiceRun("primary", null, ServiceRun.UnreachableUrl()))
+            using (var run = new ServiceRun("primary", ServiceRun.FreeAddress() + "HC_x64.msi"))
             {
                 Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 20), "AutoUpdate was not cleared");
                 Assert.True(File.Exists(run.InstallPath + "HC_x64.msi"), "the download was not tried");
