@@ -137,7 +137,7 @@ namespace BRARENEX.Service.AutoUpdate
                     {
                         Uri urlAddress = new Uri(url.Value);
                         // The install runs from the completion event, which is raised even when
-                        // the download fails or is cancelled.
+                        // the download fails or is cancelled; it then installs nothing.
                         client.DownloadFileCompleted += DownloadProgressAndInstall;
                         // InstallPath is joined by plain concatenation, so it must end with a
                         // backslash.
@@ -167,6 +167,12 @@ namespace BRARENEX.Service.AutoUpdate
         /// </summary>
         private void DownloadProgressAndInstall(object sender, AsyncCompletedEventArgs e)
         {
+            // A failed or cancelled download keeps the AutoUpdate value, so the update is tried
+            // again at the next check; the awaiting DownloadInstaller logs the error.
+            if (e.Error != null || e.Cancelled)
+            {
+                return;
+            }
             UpiHelper upiHelper = new UpiHelper();
 
             try

@@ -18,9 +18,9 @@ namespace BRARENEX.Service.AutoUpdate.Tests
                 run.Signal("USR1");
                 run.WriteValues(ServiceRun.FreeAddress() + "HC_x64.msi");
                 Thread.Sleep(8000);
-                Assert.NotNull(run.Value("AutoUpdate"));
+                Assert.False(File.Exists(run.InstallPath + "HC_x64.msi"), "the download was tried while paused");
                 run.Signal("USR2");
-                Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 15), "AutoUpdate was not cleared after continue");
+                Assert.True(ServiceRun.WaitFor(() => File.Exists(run.InstallPath + "HC_x64.msi"), 15), "the download was not tried after continue");
                 run.Signal("TERM");
                 Assert.True(run.Process.WaitForExit(10000));
             }

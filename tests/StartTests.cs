@@ -11,11 +11,11 @@ namespace BRARENEX.Service.AutoUpdate.Tests
         {
             using (var run = new ServiceRun("primary", ServiceRun.FreeAddress() + "HC_x64.msi"))
             {
-                Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 20), "AutoUpdate was not cleared");
-                Assert.True(File.Exists(run.InstallPath + "HC_x64.msi"), "the download was not tried");
+                Assert.True(ServiceRun.WaitFor(() => File.Exists(run.InstallPath + "HC_x64.msi"), 20), "the download was not tried");
                 Thread.Sleep(3000);
                 var log = new FileInfo(run.InstallPath + "Logs/UpdateInstaller.txt");
                 Assert.True(log.Exists && log.Length > 0, "the errors were not logged");
+                Assert.NotNull(run.Value("AutoUpdate"));
                 run.Signal("TERM");
                 Assert.True(run.Process.WaitForExit(10000), "SIGTERM did not stop the service");
             }
