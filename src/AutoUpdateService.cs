@@ -6,6 +6,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Text;
@@ -221,9 +223,9 @@ namespace BRARENEX.Service.AutoUpdate
             }
         }
         /// <summary>
-        /// Returns true only if the file's Authenticode certificate builds a valid chain with
-        /// online revocation checks and its subject matches the expected publisher exactly; any
-        /// exception counts as unsigned.
+        /// Returns true only if the file's Authenticode signature is valid and signs the file's own
+        /// hash, its certificate builds a valid chain with online revocation checks and its subject
+        /// matches the expected publisher exactly; any exception counts as unsigned.
         /// </summary>
         private bool IsSigned(string filePath)
         {
@@ -231,6 +233,30 @@ namespace BRARENEX.Service.AutoUpdate
             {
                 X509Certificate certificate = X509Certificate.CreateFromSignedFile(filePath);
                 X509Certificate2 cert2 = new X509Certificate2(certificate);
+                // CreateFromSignedFile only reads the certificate. The Authenticode hash covers the
+                // whole file but for its checksum, its certificate table entry and that table.
+                byte[] file = File.ReadAllBytes(filePath);
+                int optionalHeader = BitConverter.ToInt32(file, 0x3C) + 24;
+                int checkSum = optionalHeader + 64;
+                int certificateEntry = optionalHeader + (BitConverter.ToUInt16(file, optionalHeader) == 0x20b ? 144 : 128);
+                int certificateTable = BitConverter.ToInt32(file, certificateEntry);
+                int certificateTableEnd = certificateTable + BitConverter.ToInt32(file, certificateEntry + 4);
+                SignedCms signedCms = new SignedCms();
+                signedCms.Decode(file.Skip(certificateTable + 8).Take(BitConverter.ToInt32(file, certificateTable) - 8).ToArray());
+                signedCms.CheckSignature(true);
+                byte[] signedContent = signedCms.ContentInfo.Content;
+                using (HashAlgorithm hash = HashAlgorithm.Create(signedCms.SignerInfos[0].DigestAlgorithm.FriendlyName))
+                {
+                    hash.TransformBlock(file, 0, checkSum, null, 0);
+                    hash.TransformBlock(file, checkSum + 4, certificateEntry - checkSum - 4, null, 0);
+                    hash.TransformBlock(file, certificateEntry + 8, certificateTable - certificateEntry - 8, null, 0);
+                    hash.TransformFinalBlock(file, certificateTableEnd, file.Length - certificateTableEnd);
+                    // The signed content ends with the digest of the file.
+                    if (!signedContent.Skip(signedContent.Length - hash.Hash.Length).SequenceEqual(hash.Hash))
+                    {
+                        return false;
+                    }
+                }
                 bool isChainValid = false;
                 X509Chain ch = new X509Chain();
                 ch.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;

@@ -7,8 +7,10 @@
 //   touch index.txt; ca.cnf: [ca] default_ca=d / [d] database=index.txt, default_md=sha256, default_crl_days=7300, crl_extensions=e / [e] authorityKeyIdentifier=keyid:always
 //   openssl ca -gencrl -config ca.cnf -keyfile ca.key -cert ca.pem -out crl.pem
 //   openssl x509 -in ca.pem -outform DER -out ca.cer; openssl crl -in crl.pem -outform DER -out ca.crl
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace BRARENEX.Service.AutoUpdate.Tests
@@ -25,6 +27,25 @@ namespace BRARENEX.Service.AutoUpdate.Tests
                 Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 300), "AutoUpdate was not cleared");
                 Assert.Equal(FileVersionInfo.GetVersionInfo(Path.Combine(ServiceRun.TestFolder, "data", "HC_x64.msi")).FileVersion, run.Value("BuildNo"));
                 Assert.False(File.Exists(run.InstallPath + "HC_x64.msi"), "the installer was not removed");
+            }
+        }
+    }
+
+    public class ChangedPackageTests
+    {
+        [Fact]
+        public void PackageChangedAfterSigningIsRefused()
+        {
+            // HC_x64.msi with its file version changed to 3.0.0.1, signature block untouched.
+            byte[] package = File.ReadAllBytes(Path.Combine(ServiceRun.TestFolder, "data", "HC_x64.msi"));
+            package[new UnicodeEncoding().GetString(package).IndexOf("2.0.0.1", StringComparison.Ordinal) * 2] = (byte)'3';
+            File.WriteAllBytes(Path.Combine(ServiceRun.TestFolder, "data", "Changed_x64.msi"), package);
+            string url;
+            using (ServiceRun.Serve("Changed_x64.msi", out url))
+            using (var run = new ServiceRun("primary", url))
+            {
+                Assert.True(ServiceRun.WaitFor(() => run.Value("AutoUpdate") == null, 300), "AutoUpdate was not cleared");
+                Assert.Equal("1", run.Value("BuildNo"));
             }
         }
     }
