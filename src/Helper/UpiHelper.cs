@@ -57,9 +57,9 @@ namespace BRARENEX.Service.AutoUpdate.Helper
 					regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 					subKey = regKey.OpenSubKey(@"SOFTWARE\Hosting Controller\", true);
 				}
-				// Every failure, including a null subKey or a missing value, is swallowed, so the
-				// result is always true.
-				subKey.DeleteValue(key);
+				// A missing value is not an error; every other failure, including a null subKey, is
+				// swallowed, so the result is always true.
+				subKey.DeleteValue(key, false);
 				subKey.Dispose();
 			}
 			catch (Exception)
