@@ -302,15 +302,15 @@ namespace BRARENEX.Service.AutoUpdate
             bool val = false;
             try
             {
-                using (Process uninstallProcess = new Process())
+                using (Process installProcess = new Process())
                 {
-                    uninstallProcess.StartInfo.UseShellExecute = false;
-                    uninstallProcess.StartInfo.CreateNoWindow = true;
-                    uninstallProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    uninstallProcess.StartInfo.FileName = "msiexec.exe";
+                    installProcess.StartInfo.UseShellExecute = false;
+                    installProcess.StartInfo.CreateNoWindow = true;
+                    installProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    installProcess.StartInfo.FileName = "msiexec.exe";
                     // AUTO_UPDATE=1 is passed as a public property to the MSI.
-                    uninstallProcess.StartInfo.Arguments = "/i  \"" + installedPath + "\" AUTO_UPDATE=1 /quiet /passive";
-                    uninstallProcess.Start();
+                    installProcess.StartInfo.Arguments = "/i  \"" + installedPath + "\" AUTO_UPDATE=1 /quiet /passive";
+                    installProcess.Start();
                     // A fixed three-minute wait instead of WaitForExit; if the install takes
                     // longer, the build number is unchanged and the installer file is kept.
                     Thread.Sleep(180*1000);
@@ -329,8 +329,8 @@ namespace BRARENEX.Service.AutoUpdate
                             File.Delete(installedPath);
                         }
                     }
-                    uninstallProcess.Close();
-                    uninstallProcess.Dispose();
+                    installProcess.Close();
+                    installProcess.Dispose();
                 }
             }
             catch (Exception ex)
