@@ -294,7 +294,7 @@ namespace BRARENEX.Service.AutoUpdate
         /// Success is judged only by BuildNo changing within the wait, not by the msiexec exit
         /// code.
         /// </summary>
-        private void InstallBuild(string installedPath)
+        private void InstallBuild(string installerPath)
         {
             UpiHelper upiHelper = new UpiHelper();
             // Read before installing so it can be compared once msiexec has had time to finish.
@@ -309,7 +309,7 @@ namespace BRARENEX.Service.AutoUpdate
                     installProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     installProcess.StartInfo.FileName = "msiexec.exe";
                     // AUTO_UPDATE=1 is passed as a public property to the MSI.
-                    installProcess.StartInfo.Arguments = "/i  \"" + installedPath + "\" AUTO_UPDATE=1 /quiet /passive";
+                    installProcess.StartInfo.Arguments = "/i  \"" + installerPath + "\" AUTO_UPDATE=1 /quiet /passive";
                     installProcess.Start();
                     // A fixed three-minute wait instead of WaitForExit; if the install takes
                     // longer, the build number is unchanged and the installer file is kept.
@@ -324,9 +324,9 @@ namespace BRARENEX.Service.AutoUpdate
                     if (val)
                     {
                         //Delete Setup
-                        if (File.Exists(installedPath))
+                        if (File.Exists(installerPath))
                         {
-                            File.Delete(installedPath);
+                            File.Delete(installerPath);
                         }
                     }
                     installProcess.Close();
