@@ -72,8 +72,7 @@ namespace BRARENEX.Service.AutoUpdate.Helper
 		{
 			try
 			{
-				UpiHelper upiHelper = new UpiHelper();
-				string installedPath = upiHelper.GetRegistryValue(Constants.InstallPath);
+				string installedPath = GetRegistryValue(Constants.InstallPath);
 				// InstallPath must end with a backslash for this path to be well formed.
 				string logPath = installedPath + @"Logs\" + "UpdateInstaller.txt";
 				if (File.Exists(logPath))
